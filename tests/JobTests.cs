@@ -166,8 +166,7 @@ public class JobTests
     public void FavoriteIsATrialAndReplacesEarlierTargets()
     {
         var screen = Open("type 123456789", "press matchcode", "tap purchased 0", "tap favorites 0").Screen();
-        Assert.Contains("targetInformation: 试看作品2个视频", screen);
-        Assert.EndsWith("\nAR target 21: image 21.jpg, video v21.mp4, size (1.2, 0.01, 0.68)\nAR target 22: image 22.jpg, video v22.mp4, size (1.2, 0.01, 0.68)\n", screen);
+        Assert.EndsWith("\n    targetInformation: 试看作品2个视频\nAR target 21: image 21.jpg, video v21.mp4, size (1.2, 0.01, 0.68)\nAR target 22: image 22.jpg, video v22.mp4, size (1.2, 0.01, 0.68)\n", screen);
     }
 
     [Fact]
