@@ -15,12 +15,15 @@ public class LorbevanAR : MonoBehaviour {
     GameObject targetParent;
     GameObject mp4;
     ImageTarget_DynamicLoad_AutoPlay target;
+    static LorbevanAR loading;              //正在加载作品的那一个
 
     string url1 = "http://www.bookapi.example/api/june/v1/matchcodetoken";
     string url2 = "http://www.bookapi.example/api/june/v1/productcreatingdetail";
 
     public void ProductCreatingDetail(int matchcode, int productid, bool isFavorite, GameObject product)
     {
+        if (loading != null) loading.StopAllCoroutines();
+        loading = this;
         productObj = product;
         GameObject.Find("logoButton").GetComponent<Toggle>().isOn = false;
         mp4 = GameObject.FindGameObjectWithTag("mp4");
@@ -114,7 +117,7 @@ public class LorbevanAR : MonoBehaviour {
                 Debug.Log("在loadimg之前:  " + urlImg);
                 Debug.Log("在loadimg之前:  " + urlVedio);
                 yield return StartCoroutine(LoadImg(urlImg, imgFilePath, urlVedio, videoFilePath, item["imageid"], videoRatio));
-                videoAmount++;
+                videoAmount = targetParent.transform.childCount;
                 productAvator.transform.Find("targetInformation").GetComponent<Text>().text = ((isFavorite ? "试看作品" : "加载了本作品") + videoAmount + "个视频");
             }
         }
@@ -128,6 +131,11 @@ public class LorbevanAR : MonoBehaviour {
         {
             UnityWebRequest request = UnityWebRequestTexture.GetTexture(urlImg);
             yield return request.SendWebRequest();
+            if (request.isNetworkError || request.isHttpError)
+            {
+                Debug.Log(request.error);
+                yield break;
+            }
             Texture2D tex = DownloadHandlerTexture.GetContent(request);
             byte[] bytes = tex.EncodeToPNG();
             try
@@ -140,6 +148,7 @@ public class LorbevanAR : MonoBehaviour {
             {
                 GameObject.Find("targetInformation").GetComponent<Text>().text = e.ToString();
                 Debug.Log(e.ToString());
+                yield break;
             }
             Debug.Log("在loadimg下载块儿中");
         }
@@ -153,6 +162,11 @@ public class LorbevanAR : MonoBehaviour {
         {
             UnityWebRequest request = UnityWebRequest.Get(urlVedio);
             yield return request.SendWebRequest();
+            if (request.isNetworkError || request.isHttpError)
+            {
+                Debug.Log(request.error);
+                yield break;
+            }
             byte[] videoFile = request.downloadHandler.data;
             FileStream nFile = new FileStream(videoFilePath, FileMode.Create);
             nFile.Write(videoFile, 0, videoFile.Length);

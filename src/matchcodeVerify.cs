@@ -168,14 +168,21 @@ public class matchcodeVerify : MonoBehaviour
         {
             UnityWebRequest request = UnityWebRequestTexture.GetTexture(url?? tempurl);
             yield return request.SendWebRequest();
-            Texture2D tex = DownloadHandlerTexture.GetContent(request);
-            texture = tex;
-            //转换为byte[] , TextureAsset
-            byte[] bytes = tex.EncodeToPNG();
-            FileStream nPic = new FileStream(picPath, FileMode.Create);
-            nPic.Write(bytes, 0, bytes.Length);
-            nPic.Close();
-            Debug.Log("这次下载到" + picPath);
+            if (request.isNetworkError || request.isHttpError)
+            {
+                Debug.Log(request.error);
+            }
+            else
+            {
+                Texture2D tex = DownloadHandlerTexture.GetContent(request);
+                texture = tex;
+                //转换为byte[] , TextureAsset
+                byte[] bytes = tex.EncodeToPNG();
+                FileStream nPic = new FileStream(picPath, FileMode.Create);
+                nPic.Write(bytes, 0, bytes.Length);
+                nPic.Close();
+                Debug.Log("这次下载到" + picPath);
+            }
         }
         else
         {
@@ -208,11 +215,18 @@ public class matchcodeVerify : MonoBehaviour
 
         UnityWebRequest request = UnityWebRequestTexture.GetTexture(qrcodeurl);
         yield return request.SendWebRequest();
-        Texture2D tex = DownloadHandlerTexture.GetContent(request);
+        if (request.isNetworkError || request.isHttpError)
+        {
+            Debug.Log(request.error);
+        }
+        else
+        {
+            Texture2D tex = DownloadHandlerTexture.GetContent(request);
 
-        qrcode.GetComponent<Image>().sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.zero, 1f);
-        qrcode.GetComponent<Image>().preserveAspect = true;
-        qrcode.GetComponent<Image>().enabled = true;
+            qrcode.GetComponent<Image>().sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.zero, 1f);
+            qrcode.GetComponent<Image>().preserveAspect = true;
+            qrcode.GetComponent<Image>().enabled = true;
+        }
 
 
         Dictionary<string, string> data1 = new Dictionary<string, string>();
@@ -267,6 +281,11 @@ public class matchcodeVerify : MonoBehaviour
             Debug.Log("+++++++++++++++");
             UnityWebRequest request = UnityWebRequestTexture.GetTexture(picurl);
             yield return request.SendWebRequest();
+            if (request.isNetworkError || request.isHttpError)
+            {
+                Debug.Log(request.error);
+                yield break;
+            }
             Texture2D tex = DownloadHandlerTexture.GetContent(request);
             texture = tex;
             //转换为byte[] , TextureAsset
@@ -313,6 +332,11 @@ public class matchcodeVerify : MonoBehaviour
 
             UnityWebRequest request = UnityWebRequest.Get(urlVedio);
             yield return request.SendWebRequest();
+            if (request.isNetworkError || request.isHttpError)
+            {
+                Debug.Log(request.error);
+                yield break;
+            }
             byte[] videoFile = request.downloadHandler.data;
             FileStream nFile = new FileStream(turorialVideoFilePath, FileMode.Create);
             nFile.Write(videoFile, 0, videoFile.Length);

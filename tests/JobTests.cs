@@ -34,6 +34,23 @@ public class JobTests
         return scene;
     }
 
+    // Points the app at another stand-in server: the shipped data as changed, its files less the missing ones
+    static IDisposable Serve(Action<JsonObject> change, params string[] missing)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var data = JsonNode.Parse(File.ReadAllText(AppContext.BaseDirectory + "data.json")).AsObject();
+        change(data);
+        File.WriteAllText(folder + "/data.json", data.ToJsonString());
+        Directory.CreateDirectory(folder + "/files");
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory + "files").Where(file => !missing.Contains(Path.GetFileName(file))))
+        {
+            File.Copy(file, folder + "/files/" + Path.GetFileName(file));
+        }
+        var other = StandInServer.Start(new[] { "--urls", "http://127.0.0.1:0", "--data", folder + "/data.json" });
+        HttpClient.DefaultProxy = new WebProxy(other.Urls.First());
+        return other;
+    }
+
     static int Tiles(GameObject content) => content.transform.childCount;
 
     static void WriteImage(string path, int size)
@@ -67,14 +84,19 @@ public class JobTests
     [Fact]
     public void NoticeAnswerNotOkShowsTheError()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        var data = JsonNode.Parse(File.ReadAllText(AppContext.BaseDirectory + "data.json")).AsObject();
-        data.Remove("notice");
-        File.WriteAllText(folder + "/data.json", data.ToJsonString());
-        Directory.CreateSymbolicLink(folder + "/files", AppContext.BaseDirectory + "files");
-        using var other = StandInServer.Start(new[] { "--urls", "http://127.0.0.1:0", "--data", folder + "/data.json" });
-        HttpClient.DefaultProxy = new WebProxy(other.Urls.First());
+        using var other = Serve(data => data.Remove("notice"));
         Assert.Contains("unityNotice: 出错了！", Open().Screen());
+    }
+
+    [Fact]
+    public void FailedStartDownloadsAreNotKept()
+    {
+        using var other = Serve(data => { }, "qrcode.jpeg", "tutorial.jpg", "tutorial.mp4");
+        var scene = Open("press tutorial");
+        Assert.Contains("unityNotice: 欢迎使用AR绘本", scene.Screen());
+        Assert.DoesNotContain("tutorialvideo", scene.Screen());
+        Assert.False(File.Exists(cache + "/tutorial.mp4"));
+        Assert.DoesNotContain("Exception", log.ToString());
     }
 
     // Job 2
@@ -142,6 +164,16 @@ public class JobTests
     }
 
     [Fact]
+    public void FailedCoverLeavesATileThatWorks()
+    {
+        using var other = Serve(data => { }, "cover1.jpg");
+        var screen = Open("type 123456789", "press matchcode", "tap purchased 0").Screen();
+        Assert.Contains("image(Clone): image 2x2, [button]\n        seriesnameText: 小熊过河", screen);
+        Assert.Contains("targetInformation: 加载了本作品2个视频", screen);
+        Assert.False(File.Exists(cache + "/1001.jpg"));
+    }
+
+    [Fact]
     public void UnreachableServerShowsTheRequestError()
     {
         var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -167,6 +199,16 @@ public class JobTests
     {
         var screen = Open("type 123456789", "press matchcode", "tap purchased 0", "tap favorites 0").Screen();
         Assert.EndsWith("\n    targetInformation: 试看作品2个视频\nAR target 21: image 21.jpg, video v21.mp4, size (1.2, 0.01, 0.68)\nAR target 22: image 22.jpg, video v22.mp4, size (1.2, 0.01, 0.68)\n", screen);
+    }
+
+    [Fact]
+    public void FailedDownloadsSkipTheirItemOnly()
+    {
+        using var other = Serve(data => data["products"]["2"]["items"][1]["image"] = "gone.jpg", "v23.mp4");
+        var screen = Open("type 987654321", "press matchcode", "tap purchased 0").Screen();
+        Assert.EndsWith("加载了本作品2个视频\nAR target 21: image 21.jpg, video v21.mp4, size (1.2, 0.01, 0.68)\nAR target 24: image 24.jpg, video v24.mp4, size (1.2, 0.01, 0.68)\n", screen);
+        Assert.False(File.Exists(cache + "/v23.mp4"));
+        Assert.DoesNotContain("Exception", log.ToString());
     }
 
     [Fact]

@@ -75,6 +75,9 @@ namespace UnityEngine
             return new Coroutine();
         }
 
+        // Routines here end before StartCoroutine returns, so none is left to stop
+        public void StopAllCoroutines() { }
+
         public static void print(object message) => Debug.Log(message);
     }
 
