@@ -105,7 +105,7 @@ public class LorbevanAR : MonoBehaviour {
                 if (item["image"] == string.Empty || item["video"] == null)
                     continue;
                 string urlImg = jsonContent["data"]["imageurlsuffix"] + item["image"].Value;
-                string urlVedio = jsonContent["data"]["videourlsuffix"] + item["video"].Value;
+                string urlVideo = jsonContent["data"]["videourlsuffix"] + item["video"].Value;
                 string imgFilePath = Application.temporaryCachePath + "/" + item["imageid"].ToString() + ".jpg";
                 string videoFilePath = Application.temporaryCachePath + "/" + item["video"];
                 double videoRatio = 1;
@@ -115,15 +115,15 @@ public class LorbevanAR : MonoBehaviour {
                     videoRatio = double.Parse(item["videowidth"]) / double.Parse(item["videoheight"]);
                 }
                 Debug.Log("在loadimg之前:  " + urlImg);
-                Debug.Log("在loadimg之前:  " + urlVedio);
-                yield return StartCoroutine(LoadImg(urlImg, imgFilePath, urlVedio, videoFilePath, item["imageid"], videoRatio));
+                Debug.Log("在loadimg之前:  " + urlVideo);
+                yield return StartCoroutine(LoadImg(urlImg, imgFilePath, urlVideo, videoFilePath, item["imageid"], videoRatio));
                 videoAmount = targetParent.transform.childCount;
                 productAvator.transform.Find("targetInformation").GetComponent<Text>().text = ((isFavorite ? "试看作品" : "加载了本作品") + videoAmount + "个视频");
             }
         }
     }
 
-    IEnumerator LoadImg(string urlImg, string imgFilePath, string urlVedio, string videoFilePath, int idnum, double videoRatio)
+    IEnumerator LoadImg(string urlImg, string imgFilePath, string urlVideo, string videoFilePath, int idnum, double videoRatio)
     {
         Debug.Log("在loadimg里面"+urlImg);
         Debug.Log("图片路径： " + imgFilePath);
@@ -152,15 +152,15 @@ public class LorbevanAR : MonoBehaviour {
             }
             Debug.Log("在loadimg下载块儿中");
         }
-        yield return StartCoroutine(Loadvideo(imgFilePath, urlVedio, videoFilePath, idnum, videoRatio));
+        yield return StartCoroutine(LoadVideo(imgFilePath, urlVideo, videoFilePath, idnum, videoRatio));
     }
 
-    IEnumerator Loadvideo(string imgFilePath, string urlVedio, string videoFilePath, int idnum, double videoRatio)
+    IEnumerator LoadVideo(string imgFilePath, string urlVideo, string videoFilePath, int idnum, double videoRatio)
     {
         Debug.Log("在loadvideo里面");
         if (!File.Exists(videoFilePath))
         {
-            UnityWebRequest request = UnityWebRequest.Get(urlVedio);
+            UnityWebRequest request = UnityWebRequest.Get(urlVideo);
             yield return request.SendWebRequest();
             if (request.isNetworkError || request.isHttpError)
             {

@@ -43,7 +43,7 @@ public class matchcodeVerify : MonoBehaviour
     private string privacy = String.Empty;
     private string agreement = String.Empty;
     private string tutorial_text = String.Empty;
-    private string turorialVideoFilePath;
+    private string tutorialVideoFilePath;
     bool tutorialShow = false;
     bool poliacyShow = false;
 
@@ -160,9 +160,9 @@ public class matchcodeVerify : MonoBehaviour
         }
     }
 
-    public IEnumerator LoadImage(string url, string seriesname, int bookvol, int prodcutno, int productid, bool isTry, GameObject img)
+    public IEnumerator LoadImage(string url, string seriesname, int bookvol, int productno, int productid, bool isTry, GameObject img)
     {
-        string picPath = Application.temporaryCachePath + "/" + prodcutno.ToString() + ".jpg";
+        string picPath = Application.temporaryCachePath + "/" + productno.ToString() + ".jpg";
         Texture2D texture = new Texture2D(2, 2);
         if (!File.Exists(picPath))
         {
@@ -200,7 +200,7 @@ public class matchcodeVerify : MonoBehaviour
         img.GetComponent<Image>().preserveAspect = true;
         img.transform.Find("seriesnameText").GetComponent<Text>().text = seriesname;
         img.transform.Find("bookvolText").GetComponent<Text>().text = "第" + bookvol.ToString() + "册";
-        img.transform.Find("productnoText").GetComponent<Text>().text = "NO." + prodcutno.ToString();
+        img.transform.Find("productnoText").GetComponent<Text>().text = "NO." + productno.ToString();
         img.GetComponent<Button>().onClick.AddListener(() =>
         {
             img.GetComponent<LorbevanAR>().ProductCreatingDetail(PlayerPrefs.GetInt("matchcode", 0), productid, isTry, img);
@@ -320,17 +320,17 @@ public class matchcodeVerify : MonoBehaviour
 
     }
 
-    private IEnumerator LoadTutorialVideo(string urlVedio)
+    private IEnumerator LoadTutorialVideo(string urlVideo)
     {
         //提取出是啥视频
-        string[] arr1 = urlVedio.Split('/');
-        turorialVideoFilePath = Application.temporaryCachePath + "/" + arr1.Last();
-        Debug.Log("在LoadTutorialVideo里面   "+ turorialVideoFilePath);
+        string[] arr1 = urlVideo.Split('/');
+        tutorialVideoFilePath = Application.temporaryCachePath + "/" + arr1.Last();
+        Debug.Log("在LoadTutorialVideo里面   "+ tutorialVideoFilePath);
 
-        if (!File.Exists(turorialVideoFilePath))
+        if (!File.Exists(tutorialVideoFilePath))
         {
 
-            UnityWebRequest request = UnityWebRequest.Get(urlVedio);
+            UnityWebRequest request = UnityWebRequest.Get(urlVideo);
             yield return request.SendWebRequest();
             if (request.isNetworkError || request.isHttpError)
             {
@@ -338,13 +338,13 @@ public class matchcodeVerify : MonoBehaviour
                 yield break;
             }
             byte[] videoFile = request.downloadHandler.data;
-            FileStream nFile = new FileStream(turorialVideoFilePath, FileMode.Create);
+            FileStream nFile = new FileStream(tutorialVideoFilePath, FileMode.Create);
             nFile.Write(videoFile, 0, videoFile.Length);
             nFile.Close();
             Debug.Log("LoadTutorialVideo下载块儿里面");
         }
 
-        tutorialvideo.GetComponent<VideoPlayer>().url = turorialVideoFilePath;
+        tutorialvideo.GetComponent<VideoPlayer>().url = tutorialVideoFilePath;
         tutorialvideo.GetComponent<VideoPlayer>().playOnAwake = false;
         tutorialvideo.GetComponent<VideoPlayer>().isLooping = true;
     }
@@ -425,7 +425,7 @@ public class matchcodeVerify : MonoBehaviour
                 poliacyView.SetActive(false);
                 poliacyShow = false;
 
-                if (!File.Exists(turorialVideoFilePath))
+                if (!File.Exists(tutorialVideoFilePath))
                 {
                    tutorial_pic.SetActive(true);
                 }
