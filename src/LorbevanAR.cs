@@ -17,8 +17,8 @@ public class LorbevanAR : MonoBehaviour {
     ImageTarget_DynamicLoad_AutoPlay target;
     static LorbevanAR loading;              //正在加载作品的那一个
 
-    string url1 = "http://www.bookapi.example/api/june/v1/matchcodetoken";
-    string url2 = "http://www.bookapi.example/api/june/v1/productcreatingdetail";
+    string tokenurl = "http://www.bookapi.example/api/june/v1/matchcodetoken";
+    string producturl = "http://www.bookapi.example/api/june/v1/productcreatingdetail";
 
     public void ProductCreatingDetail(int matchcode, int productid, bool isFavorite, GameObject product)
     {
@@ -37,7 +37,7 @@ public class LorbevanAR : MonoBehaviour {
     {
         Dictionary<string, string> data1 = new Dictionary<string, string>();
         data1.Add("matchcode", matchcode.ToString());
-        UnityWebRequest request = UnityWebRequest.Post(url1, data1);
+        UnityWebRequest request = UnityWebRequest.Post(tokenurl, data1);
         yield return request.SendWebRequest();
 
         if (request.isNetworkError || request.isHttpError)
@@ -58,7 +58,7 @@ public class LorbevanAR : MonoBehaviour {
         Dictionary<string, string > data2 = new Dictionary<string, string>();
         data2.Add("productid", productid.ToString());
         data2.Add("token", token);
-        UnityWebRequest request = UnityWebRequest.Post(url2, data2);
+        UnityWebRequest request = UnityWebRequest.Post(producturl, data2);
 
         yield return request.SendWebRequest();
 
@@ -70,8 +70,8 @@ public class LorbevanAR : MonoBehaviour {
         {
             string jsonStr = request.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
-            string ss = reg.Replace(jsonStr, delegate(Match m) { return ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString(); });
-            var jsonContent = JSON.Parse(ss.ToString());
+            string unescaped = reg.Replace(jsonStr, delegate(Match m) { return ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString(); });
+            var jsonContent = JSON.Parse(unescaped.ToString());
             Debug.Log(jsonContent["data"]["seriesname"]);
 
             GameObject productAvator = GameObject.Find("productAvator");
@@ -96,8 +96,8 @@ public class LorbevanAR : MonoBehaviour {
             if (isFavorite)
             {
                 int count = itemTemp.Count;
-                double math = Math.Ceiling(0.3f * count) > 10 ? 10 : Math.Ceiling(0.3f * count);
-                itemTemp.RemoveRange(int.Parse(math.ToString()), count - int.Parse(math.ToString()));
+                double tryCount = Math.Ceiling(0.3f * count) > 10 ? 10 : Math.Ceiling(0.3f * count);
+                itemTemp.RemoveRange(int.Parse(tryCount.ToString()), count - int.Parse(tryCount.ToString()));
             }
             int videoAmount = 0;
             foreach (var item in itemTemp)

@@ -99,9 +99,9 @@ public class matchcodeVerify : MonoBehaviour
             //在Post与返回第一个数组'{'之间会出现乱码   \u5317\u4EAC
             string str = request.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
-            string rs2 = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
-            print(rs2.ToString());
-            var s = SimpleJSON.JSON.Parse(rs2.ToString());
+            string unescaped = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
+            print(unescaped.ToString());
+            var s = SimpleJSON.JSON.Parse(unescaped.ToString());
             if (s["code"] == 200)
             {
                 mp4 = GameObject.FindGameObjectWithTag("mp4");
@@ -243,8 +243,8 @@ public class matchcodeVerify : MonoBehaviour
             //在Post与返回第一个数组'{'之间会出现乱码   \u5317\u4EAC
             string str = request1.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
-            string rs2 = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
-            SimpleJSON.JSONNode s = SimpleJSON.JSON.Parse(rs2.ToString());
+            string unescaped = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
+            SimpleJSON.JSONNode s = SimpleJSON.JSON.Parse(unescaped.ToString());
             print(s["message"]);
 
             if (s["code"] == 200)
