@@ -42,12 +42,12 @@ public class LorbevanAR : MonoBehaviour {
 
         if (request.isNetworkError || request.isHttpError)
         {
-            Debug.Log(request.error.ToString());
+            Debug.Log(request.error);
         }
         else
         {
             string jsonStr = request.downloadHandler.text;
-            var jsonContent = JSON.Parse(jsonStr.ToString());
+            var jsonContent = JSON.Parse(jsonStr);
 
             yield return StartCoroutine(GetProduct(productid, jsonContent["data"]["token"], isFavorite));
         }
@@ -64,14 +64,14 @@ public class LorbevanAR : MonoBehaviour {
 
         if (request.isNetworkError || request.isHttpError)
         {
-            Debug.Log(request.error.ToString());
+            Debug.Log(request.error);
         }
         else
         {
             string jsonStr = request.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
             string unescaped = reg.Replace(jsonStr, delegate(Match m) { return ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString(); });
-            var jsonContent = JSON.Parse(unescaped.ToString());
+            var jsonContent = JSON.Parse(unescaped);
             Debug.Log(jsonContent["data"]["seriesname"]);
 
             GameObject productAvator = GameObject.Find("productAvator");
@@ -97,7 +97,7 @@ public class LorbevanAR : MonoBehaviour {
             {
                 int count = itemTemp.Count;
                 double tryCount = Math.Ceiling(0.3f * count) > 10 ? 10 : Math.Ceiling(0.3f * count);
-                itemTemp.RemoveRange(int.Parse(tryCount.ToString()), count - int.Parse(tryCount.ToString()));
+                itemTemp.RemoveRange((int)tryCount, count - (int)tryCount);
             }
             int videoAmount = 0;
             foreach (var item in itemTemp)

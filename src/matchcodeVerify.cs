@@ -100,8 +100,8 @@ public class matchcodeVerify : MonoBehaviour
             string str = request.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
             string unescaped = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
-            print(unescaped.ToString());
-            var s = SimpleJSON.JSON.Parse(unescaped.ToString());
+            print(unescaped);
+            var s = SimpleJSON.JSON.Parse(unescaped);
             if (s["code"] == 200)
             {
                 mp4 = GameObject.FindGameObjectWithTag("mp4");
@@ -128,7 +128,7 @@ public class matchcodeVerify : MonoBehaviour
                 for (int i = 0; i < s["data"]["favorites"].Count; i++)
                 {
 
-                    var goPart = Instantiate(image, new Vector3(0, 0, 0), Quaternion.identity, this.gameObject.transform);
+                    var goPart = Instantiate(image, Vector3.zero, Quaternion.identity, this.gameObject.transform);
                     goPart.transform.SetParent(favoriteContent.transform);
                     var oneData = s["data"]["favorites"][i];
                     StartCoroutine(LoadImage(oneData["coverimg"], oneData["seriesname"], oneData["bookvol"], oneData["productno"], oneData["productid"], true, goPart));
@@ -137,7 +137,7 @@ public class matchcodeVerify : MonoBehaviour
                 for (int i = 0; i < s["data"]["purchased"].Count; i++)
                 {
 
-                    var goPart = Instantiate(image, new Vector3(0, 0, 0), Quaternion.identity, this.gameObject.transform);
+                    var goPart = Instantiate(image, Vector3.zero, Quaternion.identity, this.gameObject.transform);
                     goPart.transform.SetParent(purchaseContent.transform);
                     var oneData = s["data"]["purchased"][i];
                     StartCoroutine(LoadImage(oneData["coverimg"], oneData["seriesname"], oneData["bookvol"], oneData["productno"], oneData["productid"], false, goPart));
@@ -145,7 +145,7 @@ public class matchcodeVerify : MonoBehaviour
                 for (int i = 0; i < s["data"]["owned"].Count; i++)
                 {
 
-                    var goPart = Instantiate(image, new Vector3(0, 0, 0), Quaternion.identity, this.gameObject.transform);
+                    var goPart = Instantiate(image, Vector3.zero, Quaternion.identity, this.gameObject.transform);
                     goPart.transform.SetParent(myproductContent.transform);
                     var oneData = s["data"]["owned"][i];
                     print(oneData["seriesname"]);
@@ -244,7 +244,7 @@ public class matchcodeVerify : MonoBehaviour
             string str = request1.downloadHandler.text;
             Regex reg = new Regex(@"(?i)\\[uU]([0-9a-f]{4})");
             string unescaped = reg.Replace(str, match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
-            SimpleJSON.JSONNode s = SimpleJSON.JSON.Parse(unescaped.ToString());
+            SimpleJSON.JSONNode s = SimpleJSON.JSON.Parse(unescaped);
             print(s["message"]);
 
             if (s["code"] == 200)

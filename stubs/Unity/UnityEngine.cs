@@ -259,6 +259,7 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
+        public static Vector3 zero => new Vector3(0, 0, 0);
         public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
