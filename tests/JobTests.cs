@@ -59,7 +59,6 @@ public class JobTests
         File.WriteAllBytes(path, texture.EncodeToPNG());
     }
 
-    // Job 1
     [Fact]
     public void StartLoadsTheNotice()
     {
@@ -99,7 +98,6 @@ public class JobTests
         Assert.DoesNotContain("Exception", log.ToString());
     }
 
-    // Job 2
     [Fact]
     public void StartWithoutSavedCodeAsksForIt()
     {
@@ -116,7 +114,6 @@ public class JobTests
         Assert.Equal(1, Tiles(scene.verify.myproductContent));
     }
 
-    // Job 3
     [Fact]
     public void MatchCodeShowsTheTiles()
     {
@@ -183,7 +180,6 @@ public class JobTests
         Assert.Contains("warningText: Connection refused", Open("type 123456789", "press matchcode").Screen());
     }
 
-    // Job 4
     [Fact]
     public void ProductTapLoadsItsTargets()
     {
@@ -253,7 +249,6 @@ public class JobTests
         Assert.DoesNotContain("poliacyText", scene.Screen());
     }
 
-    // Job 7
     [Fact]
     public void TutorialPlaysAndCloses()
     {
@@ -277,7 +272,6 @@ public class JobTests
         Assert.DoesNotContain("tutorialvideo", scene.Screen());
     }
 
-    // Job 8
     [Fact]
     public void PlayPauseToggles()
     {
@@ -287,7 +281,6 @@ public class JobTests
         Assert.Contains("video tutorial.mp4 playing", scene.Screen());
     }
 
-    // Job 9
     [Fact]
     public void PlaceholderKeyIsReported()
     {
