@@ -225,7 +225,6 @@ public class JobTests
         Assert.DoesNotContain("productAvator", scene.Screen());
     }
 
-    // Jobs 5 and 6
     [Fact]
     public void PrivacyOpensClosesAndSwitches()
     {
